@@ -227,3 +227,35 @@ internal sealed class TrollArt
         return material;
     }
 }
+
+// Keeps the vanilla club model and hangs copies of it in troll hands.
+internal sealed class TrollClubArt
+{
+    private readonly GameObject model;
+
+    internal TrollClubArt(Transform? model)
+    {
+        // A missing model stops registration, as a missing prefab does.
+        if (!model) throw new InvalidOperationException("Missing Valheim club model Club/attach/model.");
+        this.model = model!.gameObject;
+    }
+
+    // The copy is 2.5 times the model's size, so it fits a troll's grip.
+    internal Transform Mount(Transform hand) =>
+        Strongholds.PlaceVisual(this.model, "Silver Troll club", hand, Vector3.zero, Quaternion.identity, 2.5f, false);
+}
+
+// Keeps the charcoal tone: the game tints each creature's renderer per level through its property
+// block after it is made, which would bring the vanilla colour back.
+internal sealed class TrollSkinTone : MonoBehaviour
+{
+    private void Start()
+    {
+        var renderer = this.GetComponent<Renderer>();
+        var block = new MaterialPropertyBlock();
+        // The block's other values, such as the level's hue, are kept.
+        renderer.GetPropertyBlock(block);
+        block.SetFloat("_Saturation", -1f);
+        renderer.SetPropertyBlock(block);
+    }
+}

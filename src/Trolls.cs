@@ -471,7 +471,7 @@ namespace Solrenia.SilverTrolls
         private void OnDestroy()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= Register;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
         }
 
         private void Register()
@@ -704,7 +704,7 @@ namespace Solrenia.SilverTrolls
         /// This is below the Slam's 5.65 AI range, so any target close enough to pick Slam is also
         /// within its reach.
         /// </summary>
-        private const float CloseRange = 5.25f;
+        internal const float CloseRange = 5.25f;
 
         private static bool Prefix(
             MonsterAI __instance,
@@ -716,37 +716,52 @@ namespace Solrenia.SilverTrolls
             // Non-hurlers and trolls already attacking fall through to the vanilla choice, so this
             // prefix never swaps a weapon mid-attack.
             if (!__instance.TryGetComponent(out HurlerMarker _) || humanoid.InAttack()) return true;
-
-            Vector3 position = humanoid.transform.position;
-            float distance;
-            // Static targets are measured to their closest point and creatures to their surface
-            // (centre distance minus radius), so large targets switch to Slam sooner.
-            if (___m_targetStatic != null)
-                distance = Vector3.Distance(___m_targetStatic.FindClosestPoint(position), position);
-            else if (___m_targetCreature != null)
-                distance = Vector3.Distance(___m_targetCreature.transform.position, position) - ___m_targetCreature.GetRadius();
-            else return true;
+            if (!TryMeasure(humanoid, ___m_targetCreature, ___m_targetStatic, out float distance)) return true;
 
             // Attacks are matched by m_dropPrefab name, which works because CloneAttack points
             // every clone's m_dropPrefab at the clone itself.
             string desired = distance <= CloseRange
                 ? SilverTrollsPlugin.Slam
                 : SilverTrollsPlugin.Boulder;
+            // When the desired attack is not in the inventory, the vanilla selection decides.
+            return !TryEquip(humanoid, desired, ref __result);
+        }
+
+        /// <summary>False without a target.</summary>
+        internal static bool TryMeasure(Humanoid humanoid, Character? ___m_targetCreature, StaticTarget? ___m_targetStatic, out float distance)
+        {
+            Vector3 position = humanoid.transform.position;
+            // Static targets are measured to their closest point and creatures to their surface
+            // (centre distance minus radius), so large targets switch to Slam sooner.
+            if (___m_targetStatic != null)
+                distance = Vector3.Distance(___m_targetStatic.FindClosestPoint(position), position);
+            else if (___m_targetCreature != null)
+                distance = Vector3.Distance(___m_targetCreature.transform.position, position) - ___m_targetCreature.GetRadius();
+            else
+            {
+                distance = 0f;
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>Equips the attack whose m_dropPrefab has the desired name; false when none has.</summary>
+        internal static bool TryEquip(Humanoid humanoid, string desired, ref ItemDrop.ItemData __result)
+        {
             ItemDrop.ItemData current = humanoid.GetCurrentWeapon();
             if (current?.m_dropPrefab && current.m_dropPrefab.name == desired)
             {
                 __result = current;
-                return false;
+                return true;
             }
             foreach (ItemDrop.ItemData item in humanoid.GetInventory().GetAllItems())
             {
                 if (!item.m_dropPrefab || item.m_dropPrefab.name != desired) continue;
                 humanoid.EquipItem(item, false);
                 __result = humanoid.GetCurrentWeapon();
-                return false;
+                return true;
             }
-            // When the desired attack is not in the inventory, the vanilla selection decides.
-            return true;
+            return false;
         }
     }
 }
