@@ -34,12 +34,13 @@ public static class Host
     /// <summary>Adds the plug-in as BepInEx does.</summary>
     public static SilverTrollsPlugin LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<SilverTrollsPlugin>();
 
-    /// <summary>SetupLocations, then frames until the mod's top-up has set its key.</summary>
+    /// <summary>SetupLocations, then at least one frame and more until the mod's top-up has set its key.</summary>
     public static void SetupLocations(ZoneSystem zones)
     {
         zones.SetupLocations();
-        for (var frame = 0; frame < 10000 && !zones.GetGlobalKey(TopUpKey); frame++) Frames.Advance();
-        Frames.Advance();
+        var frame = 0;
+        do Frames.Advance();
+        while (!zones.GetGlobalKey(TopUpKey) && ++frame < 10000);
     }
 
     public static ZoneSystem.LocationInstance[] Placed(ZoneSystem zones, string prefabName) =>

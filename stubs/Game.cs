@@ -37,16 +37,16 @@ public static class Utils
 public static class Heightmap
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Plains = 16, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows = 1, Plains = 16, Ocean = 256, Mistlands = 512 }
 
-    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
+    public enum BiomeArea { Median = 2, Everything = 3 }
 }
 
 public sealed class ZNet : MonoBehaviour
 {
     public static ZNet instance;
 
-    public enum ConnectionStatus { None, Connecting, Connected }
+    public enum ConnectionStatus { None, Connected }
 
     private void Awake() => instance = this;
 
@@ -370,7 +370,6 @@ public sealed class ItemDrop : MonoBehaviour
         [Serializable]
         public sealed class SharedData
         {
-            public string m_name = "";
             public float m_aiAttackInterval = 2f, m_aiAttackRange = 2f, m_aiAttackRangeMin, m_movementModifier;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new();
@@ -488,7 +487,6 @@ public class Humanoid : Character
     [Serializable]
     public sealed class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = Array.Empty<GameObject>();
     }
 

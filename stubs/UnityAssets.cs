@@ -112,7 +112,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetFloat(string name, float value) => properties[name] = value;
         public void SetColor(string name, Color value) => properties[name] = value;
-        public float GetFloat(string name) => properties.TryGetValue(name, out var value) && value is float number ? number : 0f;
     }
 
     public sealed class MaterialPropertyBlock

@@ -25,9 +25,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -78,8 +75,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new();
         private bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -186,12 +181,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -234,8 +224,6 @@ namespace UnityEngine
         internal static readonly List<Component> starting = new();
         internal static readonly List<Coroutine> running = new();
 
-        public static int frameCount { get; private set; }
-
         public static void Advance()
         {
             // Start runs before a component's first frame.
@@ -247,7 +235,6 @@ namespace UnityEngine
             running.Clear();
             foreach (var routine in routines)
                 if (routine.Step()) running.Add(routine);
-            frameCount++;
         }
     }
 

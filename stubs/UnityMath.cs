@@ -44,7 +44,6 @@ namespace UnityEngine
         public static Vector2 zero => new(0f, 0f);
         public float sqrMagnitude => x * x + y * y;
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3 : IEquatable<Vector3>
@@ -165,6 +164,5 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
     }
 }

@@ -48,8 +48,8 @@ public static class VanillaContent
         // troll_punch is in both sets.
         humanoid.m_randomSets = new[]
         {
-            new Humanoid.ItemSet { m_name = "unarmed", m_items = new[] { attacks["troll_groundslam"], attacks["troll_throw"], attacks["troll_punch"] } },
-            new Humanoid.ItemSet { m_name = "log", m_items = new[] { attacks["troll_log_swing_h"], attacks["troll_log_swing_v"], attacks["troll_punch"] } }
+            new Humanoid.ItemSet { m_items = new[] { attacks["troll_groundslam"], attacks["troll_throw"], attacks["troll_punch"] } },
+            new Humanoid.ItemSet { m_items = new[] { attacks["troll_log_swing_h"], attacks["troll_log_swing_v"], attacks["troll_punch"] } }
         };
         humanoid.m_deathEffects = new EffectList
         {
@@ -76,7 +76,7 @@ public static class VanillaContent
             Child(leg, side + "Foot", Vector3.down * 1.3f);
         }
 
-        var club = Prefab("Club", typeof(ItemDrop));
+        var club = Prefab("Club");
         Visual(Child(Child(club, "attach", Vector3.zero), "model", Vector3.up), prop, new Vector3(.4f, 1.6f, .4f));
         var rage = Prefab("GoblinBrute_RageAttack", typeof(ItemDrop));
         rage.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack = new Attack { m_attackAnimation = "rage_attack", m_attackRange = 3f };
@@ -158,7 +158,6 @@ public static class VanillaContent
     {
         var item = Prefab(name, typeof(ItemDrop));
         var shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
-        shared.m_name = name;
         shared.m_aiAttackRange = range;
         shared.m_aiAttackRangeMin = minimum;
         shared.m_damages.m_blunt = 70f;

@@ -23,6 +23,7 @@ public sealed class RegistrationTests(HostFixture host)
         UnityEngine.Object.DestroyImmediate(host.Plugin.gameObject);
         Assert.Equal(0, OwnPatches());
         host.Plugin = Host.LoadPlugin();
+        Assert.True(HostFixture.Subscribed());
         Assert.Equal(13, OwnPatches());
     }
 
