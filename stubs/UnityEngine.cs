@@ -28,7 +28,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = Copy(original, null, false, out var root);
+            var copy = Copy(original, null, out var root);
             root.transform.SetPositionAndRotation(position, rotation);
             root.Wake();
             return copy;
@@ -36,12 +36,13 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
-            var copy = Copy(original, parent, instantiateInWorldSpace, out var root);
+            var copy = Copy(original, parent, out var root);
             root.Wake();
             return copy;
         }
 
-        private static T Copy<T>(T original, Transform parent, bool worldSpace, out GameObject root) where T : Object
+        // The copy keeps the original's local placement under its new parent.
+        private static T Copy<T>(T original, Transform parent, out GameObject root) where T : Object
         {
             var source = original as GameObject ?? (original as Component)!.gameObject;
             var copies = new Dictionary<Object, Object>();
@@ -51,7 +52,6 @@ namespace UnityEngine
                 if (from is Component component && component is not Transform)
                     Serialization.CopyFields(component, (Component)to, copies);
             root.transform.Attach(parent);
-            if (worldSpace) root.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
             return (T)copies[original];
         }
 
@@ -365,17 +365,10 @@ namespace UnityEngine
             parent?.children.Add(this);
         }
 
+        // The local placement is kept under the new parent.
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            Vector3 oldPosition = position, oldScale = lossyScale;
-            Quaternion oldRotation = rotation;
             Attach(parent);
-            if (worldPositionStays)
-            {
-                var parentScale = parent != null ? parent.lossyScale : Vector3.one;
-                SetPositionAndRotation(oldPosition, oldRotation);
-                localScale = new Vector3(oldScale.x / parentScale.x, oldScale.y / parentScale.y, oldScale.z / parentScale.z);
-            }
             gameObject.Wake();
         }
 
