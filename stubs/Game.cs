@@ -370,7 +370,7 @@ public sealed class ItemDrop : MonoBehaviour
         [Serializable]
         public sealed class SharedData
         {
-            public float m_aiAttackInterval = 2f, m_aiAttackRange = 2f, m_aiAttackRangeMin, m_movementModifier;
+            public float m_aiAttackInterval = 2f, m_aiAttackRange = 2f, m_aiAttackRangeMin;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new();
             public EffectList m_triggerEffect = new();
@@ -455,7 +455,8 @@ public class Character : MonoBehaviour
     public float GetHealth() => m_nview.GetZDO().GetFloat("health", GetMaxHealth());
     public void SetMaxHealth(float health) => m_nview.GetZDO().Set("max_health", health);
     public void SetHealth(float health) => m_nview.GetZDO().Set("health", Mathf.Clamp(health, 0f, GetMaxHealth()));
-    public virtual float GetEquipmentMovementModifier() => 0f;
+    // The stand-in's creatures wear nothing that slows them.
+    public float GetEquipmentMovementModifier() => 0f;
 
     // Ground contact comes from a short ray from half a metre above the feet.
     public bool IsOnGround()
@@ -512,7 +513,6 @@ public class Humanoid : Character
     public bool InAttack() => m_currentAttack != null;
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
-    public override float GetEquipmentMovementModifier() => m_rightItem?.m_shared.m_movementModifier ?? 0f;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
