@@ -535,6 +535,12 @@ namespace Solrenia.SilverTrolls
             catch (Exception exception)
             {
                 Logger.LogError($"Silver Trolls registration failed: {exception}");
+                // What this attempt registered is dropped, so the next event can add it again.
+                trolls.Clear();
+                foreach (string id in new[] { Boulder, Slam, BrawlerPunch, BrawlerSlam, BrawlerBoulder, ClubSweep, ClubOverhead, Rage })
+                    ItemManager.Instance.RemoveItem(id);
+                foreach (string id in new[] { Strongholds.Plains, Strongholds.Mistlands, PlateauLocation.Id })
+                    ZoneManager.Instance.RemoveCustomLocation(id);
                 throw;
             }
         }

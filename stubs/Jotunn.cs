@@ -141,6 +141,8 @@ namespace Jotunn.Managers
             Locations.Add(customLocation);
             return true;
         }
+
+        public bool RemoveCustomLocation(string name) => Locations.RemoveAll(location => location.Prefab.name == name) > 0;
     }
 
     public sealed class ItemManager
@@ -156,5 +158,7 @@ namespace Jotunn.Managers
             PrefabManager.Instance.AddPrefab(item.ItemPrefab);
             return true;
         }
+
+        public bool RemoveItem(string itemName) => items.Remove(itemName);
     }
 }
