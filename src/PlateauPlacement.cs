@@ -26,8 +26,8 @@ namespace Solrenia.SilverTrolls
         /// </summary>
         private static readonly string[] CampIds =
         {
-            "DLC_SilverTrollPlainsStockade",
-            "DLC_SilverTrollMistStonehold",
+            Strongholds.Plains,
+            Strongholds.Mistlands,
             PlateauLocation.Id
         };
 

@@ -63,7 +63,7 @@ namespace Solrenia.SilverTrolls
         /// </summary>
         private static bool Prefix(BaseAI __instance, Vector3 dir, Character ___m_character)
         {
-            if (!___m_character || ___m_character.m_group != "DLC_SilverTrolls"
+            if (!___m_character || ___m_character.m_group != SilverTrollsPlugin.TrollFactionGroup
                 || !___m_character.IsOnGround())
                 return true;
 
@@ -125,7 +125,7 @@ namespace Solrenia.SilverTrolls
             var location = collider.GetComponentInParent<Location>();
             var attacker = hit.GetAttacker();
             if (!location || !location.name.StartsWith(PlateauLocation.Id, StringComparison.Ordinal)
-                || !attacker || attacker.m_group != "DLC_SilverTrolls")
+                || !attacker || attacker.m_group != SilverTrollsPlugin.TrollFactionGroup)
                 return;
 
             var playerPosition = __instance.transform.position;

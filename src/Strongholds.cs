@@ -33,7 +33,7 @@ internal static class Strongholds
         {
             // The boss gets a plateau spawner but no camp spawner, so a Spawn call for the boss in
             // Build would throw KeyNotFoundException.
-            if (item.Key == "DLC_SilverTrollBoss" && suffix == "CampSpawner") continue;
+            if (item.Key == SilverTrollsPlugin.Boss && suffix == "CampSpawner") continue;
             var spawner = prefabs.CreateClonedPrefab(item.Key + suffix, original);
             var component = spawner.GetComponent<CreatureSpawner>();
             component.m_creaturePrefab = item.Value;
@@ -128,16 +128,16 @@ internal static class Strongholds
 
         // Positions are camp-local. With depth 39 this breacher stands at z −13.3, about 6 m
         // inside the gate.
-        Spawn("DLC_SilverTrollBreacher", new Vector3(-3.3f, 0.65f, -depth / 2f + 6.2f));
-        Spawn("DLC_SilverTrollBreacher", new Vector3(4.5f, 0.65f, -depth / 2f + 6.5f));
-        Spawn("DLC_SilverTrollBrawler", new Vector3(-7.8f, 0.65f, -4.1f));
-        Spawn("DLC_SilverTrollBrawler", new Vector3(7.3f, 0.65f, -4.4f));
-        Spawn("DLC_SilverTrollBrawler", new Vector3(-3.9f, 0.65f, 5.4f));
-        Spawn("DLC_SilverTrollHurler", new Vector3(10.7f, 0.65f, depth / 2f - 8.1f));
-        Spawn("DLC_SilverTrollHurler", new Vector3(-11.5f, 0.65f, depth / 2f - 8.6f));
+        Spawn(SilverTrollsPlugin.Breacher, new Vector3(-3.3f, 0.65f, -depth / 2f + 6.2f));
+        Spawn(SilverTrollsPlugin.Breacher, new Vector3(4.5f, 0.65f, -depth / 2f + 6.5f));
+        Spawn(SilverTrollsPlugin.Brawler, new Vector3(-7.8f, 0.65f, -4.1f));
+        Spawn(SilverTrollsPlugin.Brawler, new Vector3(7.3f, 0.65f, -4.4f));
+        Spawn(SilverTrollsPlugin.Brawler, new Vector3(-3.9f, 0.65f, 5.4f));
+        Spawn(SilverTrollsPlugin.Hurler, new Vector3(10.7f, 0.65f, depth / 2f - 8.1f));
+        Spawn(SilverTrollsPlugin.Hurler, new Vector3(-11.5f, 0.65f, depth / 2f - 8.6f));
         if (mistlands)
         {
-            Spawn("DLC_SilverTrollBreacher", new Vector3(3.9f, 0.65f, 6.1f));
+            Spawn(SilverTrollsPlugin.Breacher, new Vector3(3.9f, 0.65f, 6.1f));
         }
 
         // Both camps share one Group, so MinDistanceFromSimilar also keeps Stockades and

@@ -244,9 +244,9 @@ namespace Solrenia.SilverTrolls
         {
             string[] roster =
             {
-                "DLC_SilverTrollBrawler",
-                "DLC_SilverTrollBreacher",
-                "DLC_SilverTrollHurler"
+                SilverTrollsPlugin.Brawler,
+                SilverTrollsPlugin.Breacher,
+                SilverTrollsPlugin.Hurler
             };
             var across = Vector3.Cross(Vector3.up, outward);
             for (int slot = 0; slot < count; slot++)
@@ -260,7 +260,7 @@ namespace Solrenia.SilverTrolls
                 var offset = across * side + Vector3.up * .36f + outward * behind;
                 // On the summit the last slot is the boss. Every role must be a key in sentries.
                 string role = summit && slot == count - 1
-                    ? "DLC_SilverTrollBoss"
+                    ? SilverTrollsPlugin.Boss
                     : roster[(slot + firstRole) % roster.Length];
                 Strongholds.Place(sentries[role], parent, landing + offset, 0f);
             }
@@ -307,7 +307,7 @@ namespace Solrenia.SilverTrolls
         private static void CheckTerrain(WorldGenerator world, Vector3 point, float radius,
             out float delta, out Vector3 slope, ZoneSystem.ZoneLocation location)
         {
-            if (location.m_prefabName == "DLC_SilverTrollGiantsPlateau")
+            if (location.m_prefabName == PlateauLocation.Id)
             {
                 // An infinite delta is larger than any finite limit it is compared with, so the
                 // spot is refused, while zero passes. The plateau must lie within 10436 of the
@@ -377,9 +377,9 @@ namespace Solrenia.SilverTrolls
         /// </summary>
         private static bool Prefix(ZoneSystem __instance, string group, Vector3 p, float radius, ref bool __result)
         {
-            if (group != "DLC_SilverTrollGiantsPlateau") return true;
+            if (group != PlateauLocation.Id) return true;
             __result = __instance.m_locationInstances.Values.Any(entry =>
-                entry.m_location.m_prefabName == "DLC_SilverTrollGiantsPlateau" && Utils.DistanceXZ(entry.m_position, p) < radius);
+                entry.m_location.m_prefabName == PlateauLocation.Id && Utils.DistanceXZ(entry.m_position, p) < radius);
             return false;
         }
     }
