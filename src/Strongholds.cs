@@ -117,24 +117,24 @@ internal static class Strongholds
 
         // The arch sits 0.25 m outside the south wall line and is gate + 2.7 = 11.7 m wide, so it
         // overlaps each palisade end by 1.35 m.
-        var stone = art.MeshObject("arch", root.transform, new Vector3(0f, 3.7f, -depth / 2f - 0.25f), Quaternion.identity, new Vector3(gate + 2.7f, 9.2f, 2.6f));
+        var stone = art.MeshObject("arch", root.transform, new Vector3(0f, 3.7f, -halfDepth - 0.25f), Quaternion.identity, new Vector3(gate + 2.7f, 9.2f, 2.6f));
         // Collider sizes are fractions of the arch's scale. The posts are 0.15 × 11.7 ≈ 1.76 m
         // wide, centred at ±4.86 m, and leave about 8 m clear between them. The lintel sits 0.42 ×
         // 9.2 ≈ 3.9 m above the arch centre.
         AddBox(stone.transform, new Vector3(-0.415f, -0.075f, 0f), new Vector3(0.15f, 0.85f, 0.82f));
         AddBox(stone.transform, new Vector3(0.415f, -0.075f, 0f), new Vector3(0.15f, 0.85f, 0.82f));
         AddBox(stone.transform, new Vector3(0f, 0.42f, 0f), new Vector3(0.91f, 0.16f, 0.85f));
-        Furnish(prefabs, root.transform, width / 2f, depth / 2f, mistlands);
+        Furnish(prefabs, root.transform, halfWidth, halfDepth, mistlands);
 
         // Positions are camp-local. With depth 39 this breacher stands at z −13.3, about 6 m
         // inside the gate.
-        Spawn(SilverTrollsPlugin.Breacher, new Vector3(-3.3f, 0.65f, -depth / 2f + 6.2f));
-        Spawn(SilverTrollsPlugin.Breacher, new Vector3(4.5f, 0.65f, -depth / 2f + 6.5f));
+        Spawn(SilverTrollsPlugin.Breacher, new Vector3(-3.3f, 0.65f, -halfDepth + 6.2f));
+        Spawn(SilverTrollsPlugin.Breacher, new Vector3(4.5f, 0.65f, -halfDepth + 6.5f));
         Spawn(SilverTrollsPlugin.Brawler, new Vector3(-7.8f, 0.65f, -4.1f));
         Spawn(SilverTrollsPlugin.Brawler, new Vector3(7.3f, 0.65f, -4.4f));
         Spawn(SilverTrollsPlugin.Brawler, new Vector3(-3.9f, 0.65f, 5.4f));
-        Spawn(SilverTrollsPlugin.Hurler, new Vector3(10.7f, 0.65f, depth / 2f - 8.1f));
-        Spawn(SilverTrollsPlugin.Hurler, new Vector3(-11.5f, 0.65f, depth / 2f - 8.6f));
+        Spawn(SilverTrollsPlugin.Hurler, new Vector3(10.7f, 0.65f, halfDepth - 8.1f));
+        Spawn(SilverTrollsPlugin.Hurler, new Vector3(-11.5f, 0.65f, halfDepth - 8.6f));
         if (mistlands)
         {
             Spawn(SilverTrollsPlugin.Breacher, new Vector3(3.9f, 0.65f, 6.1f));
