@@ -147,26 +147,26 @@ namespace Solrenia.SilverTrolls
 
             var rockMaterial = Jotunn.Managers.PrefabManager.Cache
                 .GetPrefab<Material>("rock_mistlands");
-            var plinthStone = Jotunn.Managers.PrefabManager.Cache
+            var stoneMaterial = Jotunn.Managers.PrefabManager.Cache
                 .GetPrefab<Material>("stonewall");
-            var plinthSoil = Jotunn.Managers.PrefabManager.Cache
+            var soilMaterial = Jotunn.Managers.PrefabManager.Cache
                 .GetPrefab<Material>("mudfloor");
             // Only stone is required. Rock falls back to stone, and soil falls back to rock_heath,
             // then to the rock material.
-            if (!plinthStone || !plinthStone.mainTexture)
+            if (!stoneMaterial || !stoneMaterial.mainTexture)
                 throw new InvalidOperationException("Missing the vanilla stone material for Giants' Plateau.");
             if (!rockMaterial || !rockMaterial.mainTexture)
-                rockMaterial = plinthStone;
-            if (!plinthSoil || !plinthSoil.mainTexture)
-                plinthSoil = Jotunn.Managers.PrefabManager.Cache.GetPrefab<Material>("rock_heath");
-            if (!plinthSoil || !plinthSoil.mainTexture)
-                plinthSoil = rockMaterial;
+                rockMaterial = stoneMaterial;
+            if (!soilMaterial || !soilMaterial.mainTexture)
+                soilMaterial = Jotunn.Managers.PrefabManager.Cache.GetPrefab<Material>("rock_heath");
+            if (!soilMaterial || !soilMaterial.mainTexture)
+                soilMaterial = rockMaterial;
 
             // Order matters: cliff, then terrain, then summit, all under the same root.
-            BuildCliff(root.transform, rockMaterial, plinthSoil);
+            BuildCliff(root.transform, rockMaterial, soilMaterial);
             PlateauTerrain.Build(
                 root.transform,
-                plinthSoil,
+                soilMaterial,
                 rockMaterial,
                 new PlateauStonework(prefabs),
                 sentries);
@@ -227,14 +227,14 @@ namespace Solrenia.SilverTrolls
             void Face(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
             {
                 var offset = vertices.Count;
-                var outward = Vector3.Distance(a, d) / 14f;
+                var u = Vector3.Distance(a, d) / 14f;
                 vertices.AddRange(new[] { a, b, c, d });
                 uvs.AddRange(new[]
                 {
                     new Vector2(0f, a.y / 14f),
                     new Vector2(0f, b.y / 14f),
-                    new Vector2(outward, c.y / 14f),
-                    new Vector2(outward, d.y / 14f)
+                    new Vector2(u, c.y / 14f),
+                    new Vector2(u, d.y / 14f)
                 });
                 triangles.AddRange(new[] { offset, offset + 1, offset + 2, offset, offset + 2, offset + 3 });
             }

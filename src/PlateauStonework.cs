@@ -84,12 +84,12 @@ namespace Solrenia.SilverTrolls
             foreach (var filter in prop.GetComponentsInChildren<MeshFilter>(true))
             {
                 var bounds = filter.sharedMesh.bounds;
-                for (var x = 0; x < 8; ++x)
+                for (var cornerIndex = 0; cornerIndex < 8; ++cornerIndex)
                 {
                     var corner = new Vector3(
-                        (x & 1) == 0 ? -bounds.extents.x : bounds.extents.x,
-                        (x & 2) == 0 ? -bounds.extents.y : bounds.extents.y,
-                        (x & 4) == 0 ? -bounds.extents.z : bounds.extents.z);
+                        (cornerIndex & 1) == 0 ? -bounds.extents.x : bounds.extents.x,
+                        (cornerIndex & 2) == 0 ? -bounds.extents.y : bounds.extents.y,
+                        (cornerIndex & 4) == 0 ? -bounds.extents.z : bounds.extents.z);
                     var local = prop.InverseTransformPoint(
                         filter.transform.TransformPoint(bounds.center + corner));
                     minimum = Vector3.Min(minimum, local);

@@ -117,13 +117,13 @@ internal static class Strongholds
 
         // The arch sits 0.25 m outside the south wall line and is gate + 2.7 = 11.7 m wide, so it
         // overlaps each palisade end by 1.35 m.
-        var stone = art.MeshObject("arch", root.transform, new Vector3(0f, 3.7f, -halfDepth - 0.25f), Quaternion.identity, new Vector3(gate + 2.7f, 9.2f, 2.6f));
+        var arch = art.MeshObject("arch", root.transform, new Vector3(0f, 3.7f, -halfDepth - 0.25f), Quaternion.identity, new Vector3(gate + 2.7f, 9.2f, 2.6f));
         // Collider sizes are fractions of the arch's scale. The posts are 0.15 × 11.7 ≈ 1.76 m
         // wide, centred at ±4.86 m, and leave about 8 m clear between them. The lintel sits 0.42 ×
         // 9.2 ≈ 3.9 m above the arch centre.
-        AddBox(stone.transform, new Vector3(-0.415f, -0.075f, 0f), new Vector3(0.15f, 0.85f, 0.82f));
-        AddBox(stone.transform, new Vector3(0.415f, -0.075f, 0f), new Vector3(0.15f, 0.85f, 0.82f));
-        AddBox(stone.transform, new Vector3(0f, 0.42f, 0f), new Vector3(0.91f, 0.16f, 0.85f));
+        AddBox(arch.transform, new Vector3(-0.415f, -0.075f, 0f), new Vector3(0.15f, 0.85f, 0.82f));
+        AddBox(arch.transform, new Vector3(0.415f, -0.075f, 0f), new Vector3(0.15f, 0.85f, 0.82f));
+        AddBox(arch.transform, new Vector3(0f, 0.42f, 0f), new Vector3(0.91f, 0.16f, 0.85f));
         Furnish(prefabs, root.transform, halfWidth, halfDepth, mistlands);
 
         // Positions are camp-local. With depth 39 this breacher stands at z −13.3, about 6 m
@@ -232,12 +232,12 @@ internal static class Strongholds
         {
             var tentPosition = new Vector3(side * (halfWidth - 6.8f), -0.14f, halfDepth - 5.4f);
             PlaceVisual(tent, "Hide tent", parent, tentPosition, Quaternion.Euler(0f, side * 27f, 0f), 1.6f, true);
-            for (var bed_index = 0; bed_index < 4; bed_index++)
+            for (var bedIndex = 0; bedIndex < 4; bedIndex++)
             {
                 // Modulo and integer division lay the beds out in a 2 × 2 grid: index 3 gives
                 // (1.15, 1.65). The offsets are in camp axes and do not turn with the tent's 27°
                 // yaw.
-                var local = new Vector3((bed_index % 2 - 0.5f) * 2.3f, 0.07f, (bed_index / 2 - 0.5f) * 3.3f);
+                var local = new Vector3((bedIndex % 2 - 0.5f) * 2.3f, 0.07f, (bedIndex / 2 - 0.5f) * 3.3f);
                 PlaceVisual(bed, "Troll bed", parent, tentPosition + local, Quaternion.Euler(0f, side * 15f, 0f), 1.55f, false);
             }
         }

@@ -175,10 +175,10 @@ internal sealed class TrollArt
             uv = uvs,
             subMeshCount = submeshCount
         };
-        var array = new Material[submeshCount];
+        var submeshMaterials = new Material[submeshCount];
         for (var submesh = 0; submesh < submeshCount; submesh++)
         {
-            array[submesh] = this.GetVanillaMaterial(reader.ReadInt32());
+            submeshMaterials[submesh] = this.GetVanillaMaterial(reader.ReadInt32());
             var indexCount = reader.ReadInt32();
 
             // The remaining-length check rejects a truncated index block before it is allocated.
@@ -199,8 +199,8 @@ internal sealed class TrollArt
         mesh.UploadMeshData(true);
         // A mesh is cached only after a full, valid read. A failed load caches nothing, so the
         // next call reads the file again.
-        this.assets.Add(key, (mesh, array));
-        return (mesh, array);
+        this.assets.Add(key, (mesh, submeshMaterials));
+        return (mesh, submeshMaterials);
     }
 
     private Material GetVanillaMaterial(int id)

@@ -101,12 +101,12 @@ namespace Solrenia.SilverTrolls
             }
             else
             {
-                float sharpness = 6.45f;
+                float climbPerTurn = 6.45f;
                 // The climb rate is 6.45·(1 − 0.86·cos πt): about 0.9 per turn at even turns, so
                 // the landings are nearly flat, and about 12 per turn at odd turns. At every
                 // integer turn the height is 2.8 + 6.45·turn.
                 elevation = EntryHeight +
-                    sharpness * (turn - .86f * Mathf.Sin(Mathf.PI * turn) / Mathf.PI);
+                    climbPerTurn * (turn - .86f * Mathf.Sin(Mathf.PI * turn) / Mathf.PI);
                 // Past 19.78 the height holds near 2.8 + 6.45·20 ≈ 131.8, and the path bends up to
                 // 12.5 inward onto the summit.
                 if (turn > 19.78f)
@@ -137,7 +137,7 @@ namespace Solrenia.SilverTrolls
 
             // 641 cross-sections of eight vertices each, from turn −0.65 to 20.
             var vertices = new Vector3[(Rows + 1) * Columns];
-            var texture = new Vector2[vertices.Length];
+            var uvs = new Vector2[vertices.Length];
             var soilFaces = new List<int>();
             var rockFaces = new List<int>();
 
@@ -152,7 +152,7 @@ namespace Solrenia.SilverTrolls
                     vertices[index] = point;
                     // Projecting from the world position, skewed by height and repeating every 9.6
                     // units, keeps the texture continuous from row to row.
-                    texture[index] = new Vector2(point.x + point.y * .37f, point.z + point.y * .57f) / 9.6f;
+                    uvs[index] = new Vector2(point.x + point.y * .37f, point.z + point.y * .57f) / 9.6f;
                 }
 
                 float deckBlend = Ledge(turn);
@@ -167,23 +167,23 @@ namespace Solrenia.SilverTrolls
                 if (turn < -.22f)
                     cliffDrop += 8f * Mathf.InverseLerp(-.22f, Entry, turn);
                 float edgeSway = .09f * Mathf.Sin(turn * 30f);
-                int column = row * Columns;
+                int rowStart = row * Columns;
 
                 // Columns run from the cliff wall (0) across the path (1–5), over the outer lip
                 // (6) and back under it (7). Faces 1–4 are soil; faces 0, 5 and 6 are rock.
-                Vertex(column + 0, -8.6f, .70f);
-                Vertex(column + 1, lowerEdge, .22f + edgeSway);
-                Vertex(column + 2, -2.6f, .05f * Mathf.Sin(turn * 21.7f));
-                Vertex(column + 3, 0.05f, 0f);
-                Vertex(column + 4, deckEdge * .62f, .07f * Mathf.Sin(turn * 17.8f) - .04f);
-                Vertex(column + 5, deckEdge, -.22f + edgeSway);
-                Vertex(column + 6, deckEdge + 1.8f + waveFront, -.45f * cliffDrop);
-                Vertex(column + 7, -8.8f - .8f * Mathf.Sin(turn * 5.6f), -cliffDrop);
+                Vertex(rowStart + 0, -8.6f, .70f);
+                Vertex(rowStart + 1, lowerEdge, .22f + edgeSway);
+                Vertex(rowStart + 2, -2.6f, .05f * Mathf.Sin(turn * 21.7f));
+                Vertex(rowStart + 3, 0.05f, 0f);
+                Vertex(rowStart + 4, deckEdge * .62f, .07f * Mathf.Sin(turn * 17.8f) - .04f);
+                Vertex(rowStart + 5, deckEdge, -.22f + edgeSway);
+                Vertex(rowStart + 6, deckEdge + 1.8f + waveFront, -.45f * cliffDrop);
+                Vertex(rowStart + 7, -8.8f - .8f * Mathf.Sin(turn * 5.6f), -cliffDrop);
 
                 // The last row has no next row to join, so it adds no faces.
                 for (int face = 0; row != Rows && face < 7; face++)
                 {
-                    int i = column + face;
+                    int i = rowStart + face;
                     (face is >= 1 and <= 4 ? soilFaces : rockFaces).AddRange(new[]
                     {
                         i, i + Columns, i + 1, i + 1, i + Columns, i + Columns + 1
@@ -195,7 +195,7 @@ namespace Solrenia.SilverTrolls
             {
                 name = "Sculpted cliff ascent",
                 vertices = vertices,
-                uv = texture,
+                uv = uvs,
                 subMeshCount = 2
             };
             mesh.SetTriangles(soilFaces, 0);
@@ -504,12 +504,12 @@ namespace Solrenia.SilverTrolls
                 // vanilla values.
                 GameObject punch = CloneAttack(prefabs, vanillaItems["troll_punch"],
                     BrawlerPunch, 125f);
-                GameObject body = CloneAttack(prefabs, vanillaItems["troll_groundslam"],
+                GameObject brawlerSlam = CloneAttack(prefabs, vanillaItems["troll_groundslam"],
                     BrawlerSlam, 135f);
-                GameObject launched = CloneAttack(prefabs, vanillaItems["troll_throw"],
+                GameObject brawlerBoulder = CloneAttack(prefabs, vanillaItems["troll_throw"],
                     BrawlerBoulder, 120f);
                 AddTroll(prefabs, prefab, Brawler, "Silver Troll Brawler",
-                    1800f, punch, body, launched);
+                    1800f, punch, brawlerSlam, brawlerBoulder);
 
                 var club = new TrollClubArt(Strongholds.Require(prefabs, "Club").transform.Find("attach/model"));
                 GameObject swing = CloneAttack(prefabs, vanillaItems["troll_log_swing_h"],
@@ -734,15 +734,15 @@ namespace Solrenia.SilverTrolls
         }
 
         /// <summary>False without a target.</summary>
-        internal static bool TryMeasure(Humanoid humanoid, Character? ___m_targetCreature, StaticTarget? ___m_targetStatic, out float distance)
+        internal static bool TryMeasure(Humanoid humanoid, Character? targetCreature, StaticTarget? targetStatic, out float distance)
         {
             Vector3 position = humanoid.transform.position;
             // Static targets are measured to their closest point and creatures to their surface
             // (centre distance minus radius), so large targets switch to Slam sooner.
-            if (___m_targetStatic != null)
-                distance = Vector3.Distance(___m_targetStatic.FindClosestPoint(position), position);
-            else if (___m_targetCreature != null)
-                distance = Vector3.Distance(___m_targetCreature.transform.position, position) - ___m_targetCreature.GetRadius();
+            if (targetStatic != null)
+                distance = Vector3.Distance(targetStatic.FindClosestPoint(position), position);
+            else if (targetCreature != null)
+                distance = Vector3.Distance(targetCreature.transform.position, position) - targetCreature.GetRadius();
             else
             {
                 distance = 0f;
@@ -752,19 +752,19 @@ namespace Solrenia.SilverTrolls
         }
 
         /// <summary>Equips the attack whose m_dropPrefab has the desired name; false when none has.</summary>
-        internal static bool TryEquip(Humanoid humanoid, string desired, ref ItemDrop.ItemData __result)
+        internal static bool TryEquip(Humanoid humanoid, string desired, ref ItemDrop.ItemData result)
         {
             ItemDrop.ItemData current = humanoid.GetCurrentWeapon();
             if (current?.m_dropPrefab && current.m_dropPrefab.name == desired)
             {
-                __result = current;
+                result = current;
                 return true;
             }
             foreach (ItemDrop.ItemData item in humanoid.GetInventory().GetAllItems())
             {
                 if (!item.m_dropPrefab || item.m_dropPrefab.name != desired) continue;
                 humanoid.EquipItem(item, false);
-                __result = humanoid.GetCurrentWeapon();
+                result = humanoid.GetCurrentWeapon();
                 return true;
             }
             return false;
