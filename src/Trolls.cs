@@ -213,8 +213,7 @@ namespace Solrenia.SilverTrolls
                 float turn = ledgeIndex * 2f;
                 Vector3 outward = Radial(turn);
                 Vector3 landing = RoutePoint(turn) + outward * 4.7f;
-                var landingObject = new GameObject("Troll ledge " + (ledgeIndex + 1).ToString("00"));
-                var landingTransform = landingObject.transform;
+                var landingTransform = new GameObject("Troll ledge " + (ledgeIndex + 1).ToString("00")).transform;
                 landingTransform.SetParent(ascent, false);
                 landingTransform.SetLocalPositionAndRotation(
                     landing, Quaternion.LookRotation(outward));
